@@ -1,5 +1,3 @@
-#pragma warning disable CS0169, CS0649, CS0162
-
 using System.Runtime.InteropServices;
 using Microsoft.VisualBasic;
 
