@@ -81,7 +81,7 @@ namespace WindowsApplication1
             Module1.PCI68XX_INIT_CONFIG InitConfig = new Module1.PCI68XX_INIT_CONFIG();
             InitConfig.AccCode = int.Parse(txtAccCode.Text, NumberStyles.HexNumber);
             InitConfig.AccMask = int.Parse(txtAccMask.Text, NumberStyles.HexNumber);
-            InitConfig.Filter_Renamed = HexByte(txtFilter.Text);
+            InitConfig.Filter = HexByte(txtFilter.Text);
             InitConfig.Timing0 = HexByte(txtTiming0.Text);
             InitConfig.Timing1 = HexByte(txtTiming1.Text);
             InitConfig.Mode = HexByte(txtMode.Text);

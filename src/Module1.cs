@@ -55,7 +55,7 @@ namespace WindowsApplication1
             public int AccCode;
             public int AccMask;
             public int Reserved;
-            public byte Filter_Renamed;
+            public byte Filter;
             public byte Timing0;
             public byte Timing1;
             public byte Mode;
