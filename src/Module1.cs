@@ -67,15 +67,10 @@ namespace WindowsApplication1
         /// </summary>
         public static void bytecpy(ref byte[] desarr, long desoff, byte[] srcarr, long srcoff, long len)
         {
-            long i;
+            checked
             {
-                i = 0L;
-                checked
-                {
-                    var _ubound = (len - 1L);
-                    for (; i <= _ubound; i++)
-                        desarr[(int)(desoff + i)] = (byte)srcarr[(int)(i + srcoff)];
-                }
+                for (long i = 0L; i < len; i++)
+                    desarr[(int)(desoff + i)] = srcarr[(int)(i + srcoff)];
             }
         }
 
@@ -84,39 +79,36 @@ namespace WindowsApplication1
             int k;
             int I;
             byte[] TmpBuf = new byte[16];
+            k = 0;
+            do
             {
-                I = 0;
-                k = 0;
-                do
-                {
-                    I = checked(16 * k);
+                I = checked(16 * k);
 
-                    // The ID goes out least significant byte first, so an ID of 0x123 fills bytes
-                    // 0 to 3 as 23 01 00 00.
-                    TmpBuf[I] = (byte)(Sendbuf[k].ID & 0xff);
-                    I += 1;
-                    TmpBuf[I] = (byte)(Sendbuf[k].ID >> 8 & 0xff);
-                    I += 1;
-                    TmpBuf[I] = (byte)(Sendbuf[k].ID >> 16 & 0xff);
-                    I += 1;
-                    TmpBuf[I] = (byte)(Sendbuf[k].ID >> 24 & 0xff);
-                    I += 1;
-                    TmpBuf[I] = Sendbuf[k].SendType;
-                    I += 1;
-                    // The buffer carries ExternFlag before RemoteFlag, the reverse of the struct's
-                    // field order, and Receive reads them back in the same order.
-                    TmpBuf[I] = Sendbuf[k].ExternFlag;
-                    I += 1;
-                    TmpBuf[I] = Sendbuf[k].RemoteFlag;
-                    I += 1;
-                    TmpBuf[I] = Sendbuf[k].DataLen;
-                    I += 1;
-                    bytecpy(ref TmpBuf, I, Sendbuf[k].data, 0L, 8L);
-                    I += 8;
-                    k = k + 1;
-                }
-                while (k <= 0);
+                // The ID goes out least significant byte first, so an ID of 0x123 fills bytes
+                // 0 to 3 as 23 01 00 00.
+                TmpBuf[I] = (byte)(Sendbuf[k].ID & 0xff);
+                I += 1;
+                TmpBuf[I] = (byte)(Sendbuf[k].ID >> 8 & 0xff);
+                I += 1;
+                TmpBuf[I] = (byte)(Sendbuf[k].ID >> 16 & 0xff);
+                I += 1;
+                TmpBuf[I] = (byte)(Sendbuf[k].ID >> 24 & 0xff);
+                I += 1;
+                TmpBuf[I] = Sendbuf[k].SendType;
+                I += 1;
+                // The buffer carries ExternFlag before RemoteFlag, the reverse of the struct's
+                // field order, and Receive reads them back in the same order.
+                TmpBuf[I] = Sendbuf[k].ExternFlag;
+                I += 1;
+                TmpBuf[I] = Sendbuf[k].RemoteFlag;
+                I += 1;
+                TmpBuf[I] = Sendbuf[k].DataLen;
+                I += 1;
+                bytecpy(ref TmpBuf, I, Sendbuf[k].data, 0L, 8L);
+                I += 8;
+                k = k + 1;
             }
+            while (k <= 0);
             // The driver reads the 16-byte frame starting at the first element.
             return PCI68XX_Transmit(DeviceInd, CANInd, ref TmpBuf[0]);
         }
@@ -126,40 +118,34 @@ namespace WindowsApplication1
             int j;
             int i;
             // Each frame takes 16 bytes in the driver's buffer, so length = 3 gives 48 bytes.
-            byte[] TmpBuf = new byte[checked(length * 16 - 1 + 1)];
+            byte[] TmpBuf = new byte[checked(length * 16)];
             // Value is the number of frames the driver returned; zero or a negative value leaves
             // Rec untouched.
             int Value = PCI68XX_Receive(DeviceInd, CANInd, ref TmpBuf[0], length, WaitTime);
+            if (Value > 0)
             {
-                if (Value > 0)
+                // Rec must hold at least Value elements, and each data array must already
+                // be allocated with 8 bytes.
+                for (j = 0; j < Value; j++)
                 {
-                    i = 0;
-                    {
-                        // Rec must hold at least Value elements, and each data array must already
-                        // be allocated with 8 bytes.
-                        int _ubound = checked(Value - 1);
-                        for (j = i; j <= _ubound; j++)
-                        {
-                            i = checked(16 * j);
+                    i = checked(16 * j);
 
-                            // The four ID bytes are rebuilt least significant first, matching the
-                            // layout Transmit writes.
-                            Rec[j].ID = checked(TmpBuf[i] + (TmpBuf[i + 1] << 8) + (TmpBuf[i + 2] << 16) + (TmpBuf[i + 3] << 24));
-                            i = checked(i + 4);
-                            Rec[j].SendType = TmpBuf[i];
-                            i += 1;
-                            Rec[j].ExternFlag = TmpBuf[i];
-                            i += 1;
-                            Rec[j].RemoteFlag = TmpBuf[i];
-                            i += 1;
-                            Rec[j].DataLen = TmpBuf[i];
-                            i += 1;
-                            // Bytes 8 to 15 of each frame hold the payload, and all 8 are copied
-                            // whatever DataLen says.
-                            bytecpy(ref Rec[j].data, 0L, TmpBuf, i, 8L);
-                            i += 8;
-                        }
-                    }
+                    // The four ID bytes are rebuilt least significant first, matching the
+                    // layout Transmit writes.
+                    Rec[j].ID = checked(TmpBuf[i] + (TmpBuf[i + 1] << 8) + (TmpBuf[i + 2] << 16) + (TmpBuf[i + 3] << 24));
+                    i = checked(i + 4);
+                    Rec[j].SendType = TmpBuf[i];
+                    i += 1;
+                    Rec[j].ExternFlag = TmpBuf[i];
+                    i += 1;
+                    Rec[j].RemoteFlag = TmpBuf[i];
+                    i += 1;
+                    Rec[j].DataLen = TmpBuf[i];
+                    i += 1;
+                    // Bytes 8 to 15 of each frame hold the payload, and all 8 are copied
+                    // whatever DataLen says.
+                    bytecpy(ref Rec[j].data, 0L, TmpBuf, i, 8L);
+                    i += 8;
                 }
             }
             return Value;
